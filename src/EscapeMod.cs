@@ -9,11 +9,12 @@ using Mimic.Actors;
 using Mimic.InputSystem;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
-using UnityEngine.InputSystem.Controls.Composites;
 using UnityEngine.UI;
 using UnityEngine;
 using MelonLoader;
 using HarmonyLib;
+
+[assembly: MelonInfo(typeof(MimesisEscape.EscapeMod), "MimesisEscape", "2.0.0", "MimesisEscape")]
 
 namespace MimesisEscape
 {
