@@ -59,8 +59,8 @@ namespace Example
             Hub = Hub.s = Root("Hub").AddComponent<Hub>();
             var input = Child(Hub.gameObject, "InputManager").AddComponent<InputManager>();
             input.Bind(InputAction.Interact, Key.E);
-            input.Bind(InputAction.Jump, Key.Space);
             input.Bind(InputAction.RightMenuButton, Key.None);
+            input.Bind(InputAction.Jump, Key.Space);
             Child(Hub.gameObject, "UIManager").AddComponent<UIManager>();
             Child(Hub.gameObject, "DebugConsole").AddComponent<DebugConsole>();
             Hub.pdata = new Hub.PersistentData { ClientMode = clientMode, SessionJoined = true };

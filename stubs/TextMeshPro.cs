@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center }
-    public enum FontStyles { Normal, Bold }
-    public struct VertexGradient { public Color topLeft, topRight, bottomLeft, bottomRight; }
+    public enum TextAlignmentOptions { Center }
+    public enum FontStyles { Normal }
+    public struct VertexGradient { }
     public class TMP_FontAsset : Object { }
 
     public class TMP_Text : MonoBehaviour

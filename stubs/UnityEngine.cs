@@ -118,7 +118,6 @@ namespace UnityEngine
         public void SetActive(bool value) => activeSelf = value;
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
     }
 
     public class Component : Object
@@ -169,7 +168,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
     }
 
-    public struct Color { public float r, g, b, a; }
+    public struct Color { }
 
     public class RectTransform : Transform
     {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +6,9 @@ using System.Threading;
 using Example;
 using HarmonyLib;
 using MimesisEscape;
+using ReluNetwork;
+using ReluProtocol;
+using ReluProtocol.Enum;
 using UnityEngine;
 using Xunit;
 
@@ -57,23 +59,11 @@ namespace Tests
         }
     }
 
-    /// <summary>The other side of a loopback connection, one message a line.</summary>
+    /// <summary>The other side of a loopback connection, through the game's own connection.</summary>
     internal sealed class Peer : IDisposable
     {
-        private readonly TcpClient client;
-        private readonly StreamWriter writer;
-        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-
-        public Peer(TcpClient client)
-        {
-            this.client = client;
-            writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
-            new Thread(() =>
-            {
-                try { var reader = new StreamReader(client.GetStream()); for (string line; (line = reader.ReadLine()) != null;) lines.Add(line); }
-                catch (Exception e) when (e is IOException || e is ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-        }
+        private readonly Connection connection;
+        public Peer(TcpClient client) { connection = new Connection(client); }
 
         public static int FreePort()
         {
@@ -84,12 +74,20 @@ namespace Tests
             return port;
         }
 
-        public void Send(string line) => writer.WriteLine(line);
-        public void Command(string args) => Send("AdminCommandReq\tmimesisescape_v2\t" + args);
-        public string Next() { Assert.True(lines.TryTake(out var line, 3000), "no message arrived"); return line; }
-        /// <summary>The next message's command arguments.</summary>
-        public AdminCommandArgs NextArgs() => new AdminCommandArgs(Next().Split('\t')[2]);
-        public bool Quiet() => !lines.TryTake(out _, 200);
-        public void Dispose() => client.Close();
+        public void Sig(int actor, int target, AttachState state) =>
+            connection.Send(new AttachActorSig { actorID = actor, targetID = target, state = state, grabMasterID = 30001 });
+        public void Command(string args) => connection.Send(new AdminCommandReq { command = "mimesisescape_v2", args = args });
+
+        public IMsg Next()
+        {
+            IMsg message = null;
+            Assert.True(SpinWait.SpinUntil(() => connection.Received.TryDequeue(out message), 3000), "no message arrived");
+            return message;
+        }
+        /// <summary>The next message's state, for an attach signal, or its command arguments.</summary>
+        public AttachState NextSig() => ((AttachActorSig)Next()).state;
+        public AdminCommandArgs NextArgs() => new AdminCommandArgs(((AdminCommandReq)Next()).args);
+        public bool Quiet() => !SpinWait.SpinUntil(() => !connection.Received.IsEmpty, 200);
+        public void Dispose() => connection.Close();
     }
 }

@@ -2,14 +2,13 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Mimic.Actors;
+using ReluProtocol.Enum;
 using Xunit;
 
 namespace Tests
 {
     public class NetworkTests
     {
-        private const string Attached = "AttachActorSig\t11\t2\tAttached\t30001";
-
         private static Peer Connect(int port)
         {
             var client = new TcpClient();
@@ -24,7 +23,8 @@ namespace Tests
             using var game = new Behind("Standalone", port: port);
             using var client = Connect(port);
             game.Run("wait 0.05", "grab 30001 2");
-            Assert.Equal(Attached, client.Next());
+            var attached = (AttachActorSig)client.Next();
+            Assert.Equal((11, 2, AttachState.Attached, 30001), (attached.actorID, attached.targetID, attached.state, attached.grabMasterID));
             string request = Guid.NewGuid().ToString("N");
             client.Command($"op=begin^request={request}^caster=11");
             game.Run("wait 0.05");
@@ -33,7 +33,7 @@ namespace Tests
             Assert.InRange(long.Parse(grant["ms"]), 1, 3000);
             client.Command("op=release^token=" + grant["token"]);
             game.Run("wait 0.05");
-            Assert.Equal("AttachActorSig\t11\t2\tDetached\t30001", client.Next());
+            Assert.Equal(AttachState.Detached, client.NextSig());
             Assert.Equal("1", client.NextArgs()["ok"]);
             Assert.Contains("Client QTE: native ActiveByVictim release completed on host.", game.Output);
             Assert.False(game.Game.Room.FindActorByObjectID(2).AttachControlUnit.IsAttached(0));
@@ -84,7 +84,7 @@ namespace Tests
             var game = new Behind("CLIENT", port: ((IPEndPoint)listener.LocalEndpoint).Port);
             var host = new Peer(listener.AcceptTcpClient());
             listener.Stop();
-            host.Send(Attached);
+            host.Sig(11, 2, AttachState.Attached);
             game.Run("wait 0.05");
             return (game, host, host.NextArgs());
         }
@@ -100,8 +100,8 @@ namespace Tests
                 host.Command($"op=grant^request={begin["request"]}^token={token}^ms=3000");
                 Assert.Contains("Capture started: grab 30001; role=client; host granted a one-use release ticket.", game.Run("wait 0.05"));
                 game.Run("press F6", "press F6", "press F6", "press F6", "press F6");
-                Assert.Equal("op=release^token=" + token, host.Next().Split('\t')[2]);
-                host.Send("AttachActorSig\t11\t2\tDetached\t30001");
+                Assert.Equal("op=release^token=" + token, ((ReluProtocol.AdminCommandReq)host.Next()).args);
+                host.Sig(11, 2, AttachState.Detached);
                 host.Command($"op=result^token={token}^ok=1");
                 string output = game.Run("wait 0.05");
                 Assert.Contains("QTE succeeded: release requested from host; awaiting native confirmation.", game.Output);
