@@ -32,6 +32,8 @@ namespace Example
 
     public sealed class Game
     {
+        /// <summary>Actor ids and monster master ids, the same on every side: players 1 (the host) and 2, monsters 11 (the mimic), 12 and 13.</summary>
+        private static readonly (int Id, int Master)[] Actors = { (1, 0), (2, 0), (11, 0), (12, 20000005), (13, 20000007) };
         private static readonly Dictionary<int, int> Grabber = new Dictionary<int, int> { [30001] = 11, [50001] = 12, [60001] = 13, [40001] = 12 };
         public readonly MelonMod Mod;
         public readonly Hub Hub;
@@ -68,7 +70,7 @@ namespace Example
             Hub.timeutil = new TimeUtil();
 
             Main = Hub.Main = new GameMainBase();
-            foreach (var (id, master) in new[] { (1, 0), (2, 0), (11, 0), (12, 20000005), (13, 20000007) })
+            foreach (var (id, master) in Actors)
                 Main.actors.Add(new ProtoActor { ActorID = id, monsterMasterID = master, main = Main, IsHost = id == 1, avatar = id == (client ? 2 : 1), mimic = id == 11 });
             canvas = Root("Canvas", typeof(RectTransform), typeof(Canvas));
             Main.crosshairui = Child(canvas, "Crosshair").AddComponent<UIPrefab_crosshair>();
@@ -94,9 +96,7 @@ namespace Example
             }
             World = Hub.vworld = new VWorld();
             Room = new VRoom(World);
-            Room.Add(new VPlayer(1, true));
-            Room.Add(new VPlayer(2, false));
-            foreach (var (id, master) in new[] { (11, 0), (12, 20000005), (13, 20000007) }) Room.Add(new VCreature(id, master, id == 11));
+            foreach (var (id, master) in Actors) Room.Add(id < 10 ? new VPlayer(id, id == 1) : new VCreature(id, master, id == 11));
             World.Start(port);
         }
 

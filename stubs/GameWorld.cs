@@ -174,7 +174,8 @@ public sealed class VWorld
         if (player != null && AdminCommandFuncs.TryGetValue(request.command ?? "", out var function)) function(player, new AdminCommandArgs(request.args));
     }
 
-    private IEnumerable<VPlayer> Players => rooms.SelectMany(r => r.actors).OfType<VPlayer>();
+    private IEnumerable<VActor> Actors => rooms.SelectMany(r => r.actors);
+    private IEnumerable<VPlayer> Players => Actors.OfType<VPlayer>();
 
     public void Update()
     {
@@ -189,7 +190,7 @@ public sealed class VWorld
             while (connection.Received.TryDequeue(out var message))
                 if (message is AdminCommandReq) _serverDispatchers.Dispatch(MsgType.GsAdminCommandReq, message, connection);
         long now = Hub.s.timeutil.GetCurrentTickMilliSec();
-        foreach (var actor in rooms.SelectMany(r => r.actors).ToList()) actor.AttachControlUnit.Update(now);
+        foreach (var actor in Actors.ToList()) actor.AttachControlUnit.Update(now);
     }
 
     internal void Broadcast(IMsg message) { foreach (var connection in connections) connection.Send(message); }
