@@ -26,7 +26,7 @@ namespace MimesisEscape {
   readonly Dictionary<int,HostCapture> tickets = new Dictionary<int,HostCapture>(); readonly ConditionalWeakTable<object,RequestBudget> budgets = new ConditionalWeakTable<object,RequestBudget>(); readonly System.Diagnostics.Stopwatch ingressClock = System.Diagnostics.Stopwatch.StartNew(); ClientCapture client;
   sealed class HostCapture { internal VPlayer Player; internal VCreature Caster; internal AttachController Controller; internal AttachMasterInfo Info; internal VCreature Owner; internal VActor Attached; internal ReleaseTicket Ticket; }
   sealed class ClientCapture { internal GameMainBase Main; internal ProtoActor Avatar,Caster,Owner,Attached; internal int GrabId; internal Guid Request=Guid.NewGuid(),Ticket; internal double ObservedAt,RequestedAt; internal bool Requested,Started,Finished,ReleaseSent,Detached; }
-  internal EscapeNetwork(Action<string> log,Action<double> s,Action<string> e,Func<double> t){ this.log=log;startQte=s;endQte=e;hostSeconds=t; }
+  internal EscapeNetwork(Action<string> log,Action<double> startQte,Action<string> endQte,Func<double> hostSeconds){ this.log=log;this.startQte=startQte;this.endQte=endQte;this.hostSeconds=hostSeconds; }
   /// <summary>
   /// True only from an accepted grant until the capture is finished.
   /// </summary>
