@@ -50,7 +50,7 @@ namespace MimesisEscape {
   /// <summary>
   /// Start time of the slot holding this victim; false if no slot holds it.
   /// </summary>
-  static bool TryStart(AttachController controller,int victim,out long start) { start=0;if(!(Slots.GetValue(controller) is Dictionary<int,(int,long)?> slots))return false;foreach((int item,long itemStart)? slot in slots.Values)if(slot.HasValue&&slot.Value.Item1==victim){start=slot.Value.Item2;return true;} return false; }
+  static bool TryStart(AttachController controller,int victim,out long start) { start=0;if(!(Slots.GetValue(controller) is Dictionary<int,(int,long)?> slots))return false;foreach((int actorId,long startedAt)? slot in slots.Values)if(slot.HasValue&&slot.Value.actorId==victim){start=slot.Value.startedAt;return true;} return false; }
   /// <summary>
   /// Every host check runs again on each request. The last one ties the ticket to this exact grab:
   /// a re-grab gets a new native start and makes the old ticket invalid.
