@@ -219,14 +219,14 @@ namespace MimesisEscape
                 string invalidReason = clientAttempt ? network.InvalidClientReason() : capture.InvalidReason();
                 if (invalidReason.Length > 0) { EndCapture(invalidReason); return; }
                 if (!Application.isFocused) { EndCapture("focus lost"); return; }
-                bool attackCommand = CaptureAdapter.AllowsPlayerInput(key);
+                bool inputAllowed = CaptureAdapter.AllowsPlayerInput(key);
                 var current = Keyboard.current?[key];
                 // Captured before Tick so the Active to Failed transition is logged exactly once.
-                QteState beforeRelease = qte.State;
+                QteState stateBeforeTick = qte.State;
                 bool released = qte.Tick(Time.realtimeSinceStartupAsDouble,
-                    current?.isPressed ?? false, current?.wasPressedThisFrame ?? false, attackCommand);
+                    current?.isPressed ?? false, current?.wasPressedThisFrame ?? false, inputAllowed);
                 // The HUD shows only while the QTE is active and player input is allowed.
-                show = qte.State == QteState.Active && attackCommand;
+                show = qte.State == QteState.Active && inputAllowed;
                 if (released)
                 {
                     // A client never releases locally. It only asks the host.
@@ -250,7 +250,7 @@ namespace MimesisEscape
                     }
                     show = false;
                 }
-                else if (beforeRelease == QteState.Active && qte.State == QteState.Failed)
+                else if (stateBeforeTick == QteState.Active && qte.State == QteState.Failed)
                     Log("QTE timed out; native grab continues unchanged.");
                 if (show) hud.Show(Hub.Main, string.Format("{0}  [{1}]   {2}/{3}   {4:0.0} {5}", GameLocalization.Text.Hud,
                     key, qte.Progress, qte.Required, qte.Remaining(Time.realtimeSinceStartupAsDouble), GameLocalization.Text.Seconds));
