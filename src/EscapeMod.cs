@@ -156,10 +156,9 @@ namespace MimesisEscape
 
         private void BeginCapture(AttachController controller, int victim)
         {
-            double nativeTimeout;
             // Nothing starts if the adapter rejects the capture. With 3 s configured and a 2 s
             // native timeout, the QTE window is 2 s.
-            if (!capture.Begin(controller, victim, key, out nativeTimeout)) return;
+            if (!capture.Begin(controller, victim, key, out double nativeTimeout)) return;
             double effectiveSeconds = Math.Min(seconds, nativeTimeout);
             qte.Begin(++captureNumber, Time.realtimeSinceStartupAsDouble, required, effectiveSeconds,
                 Keyboard.current == null || Keyboard.current[key].isPressed);
@@ -204,12 +203,10 @@ namespace MimesisEscape
                 if (avatar == null) reportedRole = false;
                 else if (!reportedRole)
                 {
-                    bool joined = CaptureAdapter.Pdata?.SessionJoined ?? false;
-                    if (joined)
+                    if (CaptureAdapter.Pdata?.SessionJoined ?? false)
                     {
                         reportedRole = true;
-                        bool host = avatar.IsHost;
-                        Log(host ? "Role=host. QTE enabled for supported local grabs."
+                        Log(avatar.IsHost ? "Role=host. QTE enabled for supported local grabs."
                             : "Role=client. QTE requires a per-capture grant from a host running the same mod; unmodded players are unaffected.");
                     }
                 }
